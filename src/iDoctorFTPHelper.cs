@@ -457,25 +457,6 @@ namespace iDoctorFTPHelper
                                     m_cmd = parm;
                                 }
                             }
-                            else if (m_action == FTPAction.Exit)
-                            {
-                                m_quit = true;
-                                sr.Close();
-                                while (true)
-                                {
-                                    try
-                                    {
-                                        File.Delete(m_actionfile);
-                                        break;
-                                    }
-                                    catch
-                                    {
-                                        Output.WriteLine("243-Can't delete " + m_actionfile);
-                                        Thread.Sleep(10);
-                                    }
-                                }
-                                return true;
-                            }
                         }
                         pcount++;
                     }
@@ -493,6 +474,10 @@ namespace iDoctorFTPHelper
                     }
                     else if (m_action == FTPAction.RunScript)
                     {
+                        foreach (string cmd in File.ReadAllLines(m_script))
+                        {
+                            ftp.Execute(cmd);
+                        }
                     }
                     else if (m_action == FTPAction.GetListing)
                     {
@@ -519,6 +504,25 @@ namespace iDoctorFTPHelper
                     else if (m_action == FTPAction.Execute)
                     {
                         ftp.Execute(m_cmd);
+                    }
+                    else if (m_action == FTPAction.Exit)
+                    {
+                        m_quit = true;
+                        sr.Close();
+                        while (true)
+                        {
+                            try
+                            {
+                                File.Delete(m_actionfile);
+                                break;
+                            }
+                            catch
+                            {
+                                Output.WriteLine("243-Can't delete " + m_actionfile);
+                                Thread.Sleep(10);
+                            }
+                        }
+                        return true;
                     }
                     count++;
                 }
