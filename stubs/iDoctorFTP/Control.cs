@@ -50,7 +50,7 @@ namespace iDoctorFTP
             }
         }
 
-        // As Trace.Close: a closed file listener takes no more lines, the console's goes on.
+        // Flushes and closes every listener; the console's goes on, as Console.Out outlives it.
         public static void Close()
         {
             lock (s_listeners)
@@ -60,6 +60,7 @@ namespace iDoctorFTP
                     listener.Flush();
                     listener.Close();
                 }
+                s_listeners.RemoveAll(listener => !(listener is ConsoleTraceListener));
             }
         }
     }
@@ -109,7 +110,7 @@ namespace iDoctorFTP
         {
             if (m_listing != null && message.StartsWith("Listing:"))
             {
-                m_listing.WriteLine(message.Substring("Listing:".Length).Trim());
+                m_listing.WriteLine(message.Substring("Listing:".Length).TrimStart());
             }
             Output.WriteLine(message);
         }
