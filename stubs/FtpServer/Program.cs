@@ -92,14 +92,17 @@ namespace FtpServerStandIn
         }
     }
 
-    class ServicesFeatureConfigurator : IFtpConnectionConfigurator, IServiceProvidersFeature
+    class ServicesFeatureConfigurator : IFtpConnectionConfigurator
     {
-        public IServiceProvider RequestServices { get; set; }
-
         public Task Configure(IFtpConnection connection, CancellationToken cancellationToken)
         {
-            connection.Features.Set<IServiceProvidersFeature>(new ServicesFeatureConfigurator { RequestServices = connection.ConnectionServices });
+            connection.Features.Set<IServiceProvidersFeature>(new ServicesFeature { RequestServices = connection.ConnectionServices });
             return Task.CompletedTask;
         }
+    }
+
+    class ServicesFeature : IServiceProvidersFeature
+    {
+        public IServiceProvider RequestServices { get; set; }
     }
 }
