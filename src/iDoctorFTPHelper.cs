@@ -163,7 +163,7 @@ namespace iDoctorFTPHelper
         #region Upload
         public async Task<bool> UploadFile(string localFile, string remotefile, string type)
         {
-            FileStream fs = new FileStream(localFile, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.None, 8 * 1024, true);
+            using FileStream fs = new FileStream(localFile, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.None, 8 * 1024, true);
             using (Stream s = m_cl.OpenWrite(remotefile, (TransferType)int.Parse(type)))
             {
                 try
@@ -386,149 +386,162 @@ namespace iDoctorFTPHelper
                         if (openCount > 60000)
                         {
                             Output.WriteLine("Failed to read inputFile" + ex.ToString());
+                            return false;
                         }
                         continue;
                     }
                     break;
                 }
 
-                while ((line = sr.ReadLine()) != null)
+                try
                 {
-                    int pcount = 0;
-                    foreach (Match match in r.Matches(line))
+                    while ((line = sr.ReadLine()) != null)
                     {
-                        string m = match.Value;
-                        string parm = m.TrimStart(new char[] { ',' });
-                        parm = parm.Replace("\"", string.Empty).Trim();
-                        // parm now cleaned up and ready to process
-                        if (pcount == 0)
+                        int pcount = 0;
+                        foreach (Match match in r.Matches(line))
                         {
-                            m_action = (FTPAction)int.Parse(parm);
-                        }
-                        else
-                        {
-                            if (m_action == FTPAction.UploadFile || m_action == FTPAction.DownloadFile)
+                            string m = match.Value;
+                            string parm = m.TrimStart(new char[] { ',' });
+                            parm = parm.Replace("\"", string.Empty).Trim();
+                            // parm now cleaned up and ready to process
+                            if (pcount == 0)
                             {
-                                if (pcount == 1)
+                                m_action = (FTPAction)int.Parse(parm);
+                            }
+                            else
+                            {
+                                if (m_action == FTPAction.UploadFile || m_action == FTPAction.DownloadFile)
                                 {
-                                    m_localfile = parm;
-                                }
-                                else if (pcount == 2)
-                                {
-                                    m_remotefile = parm;
-                                }
-                                else
-                                {
-                                    if (pcount == 3)
+                                    if (pcount == 1)
                                     {
-                                        m_transferType = parm;
+                                        m_localfile = parm;
+                                    }
+                                    else if (pcount == 2)
+                                    {
+                                        m_remotefile = parm;
+                                    }
+                                    else
+                                    {
+                                        if (pcount == 3)
+                                        {
+                                            m_transferType = parm;
+                                        }
+                                    }
+                                }
+                                else if (m_action == FTPAction.RunScript)
+                                {
+                                    if (pcount == 1)
+                                    {
+                                        m_script = parm;
+                                    }
+                                }
+                                else if (m_action == FTPAction.GetListing)
+                                {
+                                    if (pcount == 1)
+                                    {
+                                        m_path = parm;
+                                    }
+                                    else if (pcount == 2)
+                                    {
+                                        m_outputFile = parm;
+                                    }
+                                }
+                                else if (m_action == FTPAction.ChangeDirectory)
+                                {
+                                    if (pcount == 1)
+                                    {
+                                        m_path = parm;
+                                    }
+                                }
+                                else if (m_action == FTPAction.Execute)
+                                {
+                                    if (pcount == 1)
+                                    {
+                                        m_cmd = parm;
                                     }
                                 }
                             }
-                            else if (m_action == FTPAction.RunScript)
-                            {
-                                if (pcount == 1)
-                                {
-                                    m_script = parm;
-                                }
-                            }
-                            else if (m_action == FTPAction.GetListing)
-                            {
-                                if (pcount == 1)
-                                {
-                                    m_path = parm;
-                                }
-                                else if (pcount == 2)
-                                {
-                                    m_outputFile = parm;
-                                }
-                            }
-                            else if (m_action == FTPAction.ChangeDirectory)
-                            {
-                                if (pcount == 1)
-                                {
-                                    m_path = parm;
-                                }
-                            }
-                            else if (m_action == FTPAction.Execute)
-                            {
-                                if (pcount == 1)
-                                {
-                                    m_cmd = parm;
-                                }
-                            }
+                            pcount++;
                         }
-                        pcount++;
-                    }
-                    if (m_action == FTPAction.DownloadFile)
-                    {
-                        ftp.DownloadFile(m_localfile, m_remotefile, m_transferType);
-                    }
-                    else if (m_action == FTPAction.UploadFile)
-                    {
-                        ftp.UploadFile(m_localfile, m_remotefile, m_transferType);
-                    }
-                    else if (m_action == FTPAction.ValidateConnection)
-                    {
-                        // Actually did this above.  We got here and stayed connected!
-                    }
-                    else if (m_action == FTPAction.RunScript)
-                    {
-                        foreach (string cmd in File.ReadAllLines(m_script))
+                        if (m_action == FTPAction.DownloadFile)
                         {
-                            ftp.Execute(cmd);
+                            ftp.DownloadFile(m_localfile, m_remotefile, m_transferType);
                         }
-                    }
-                    else if (m_action == FTPAction.GetListing)
-                    {
-                        // Delete the outputfile to keep from appending to an already existing output file
-                        while (true)
+                        else if (m_action == FTPAction.UploadFile)
                         {
-                            try
+                            if (!ftp.UploadFile(m_localfile, m_remotefile, m_transferType).Result)
                             {
-                                File.Delete(m_outputFile);
-                                break;
-                            }
-                            catch
-                            {
-                                Output.WriteLine("275-Can't delete " + m_outputFile);
-                                Thread.Sleep(10);
+                                return false;
                             }
                         }
-                        ftp.Connection.GetListing(m_path, ListMethod.MLSD, new System.Diagnostics.TextWriterTraceListener(m_outputFile));
-                    }
-                    else if (m_action == FTPAction.ChangeDirectory)
-                    {
-                        ftp.ChangeDir(m_path);
-                    }
-                    else if (m_action == FTPAction.Execute)
-                    {
-                        ftp.Execute(m_cmd);
-                    }
-                    else if (m_action == FTPAction.Exit)
-                    {
-                        m_quit = true;
-                        sr.Close();
-                        while (true)
+                        else if (m_action == FTPAction.ValidateConnection)
                         {
-                            try
+                            // Actually did this above.  We got here and stayed connected!
+                        }
+                        else if (m_action == FTPAction.RunScript)
+                        {
+                            foreach (string cmd in File.ReadAllLines(m_script))
                             {
-                                File.Delete(m_actionfile);
-                                break;
-                            }
-                            catch
-                            {
-                                Output.WriteLine("243-Can't delete " + m_actionfile);
-                                Thread.Sleep(10);
+                                ftp.Execute(cmd);
                             }
                         }
-                        return true;
+                        else if (m_action == FTPAction.GetListing)
+                        {
+                            // Delete the outputfile to keep from appending to an already existing output file
+                            while (true)
+                            {
+                                try
+                                {
+                                    File.Delete(m_outputFile);
+                                    break;
+                                }
+                                catch
+                                {
+                                    Output.WriteLine("275-Can't delete " + m_outputFile);
+                                    Thread.Sleep(10);
+                                }
+                            }
+                            ftp.Connection.GetListing(m_path, ListMethod.MLSD, new System.Diagnostics.TextWriterTraceListener(m_outputFile));
+                        }
+                        else if (m_action == FTPAction.ChangeDirectory)
+                        {
+                            ftp.ChangeDir(m_path);
+                        }
+                        else if (m_action == FTPAction.Execute)
+                        {
+                            ftp.Execute(m_cmd);
+                        }
+                        else if (m_action == FTPAction.Exit)
+                        {
+                            m_quit = true;
+                            sr.Close();
+                            while (true)
+                            {
+                                try
+                                {
+                                    File.Delete(m_actionfile);
+                                    break;
+                                }
+                                catch
+                                {
+                                    Output.WriteLine("243-Can't delete " + m_actionfile);
+                                    Thread.Sleep(10);
+                                }
+                            }
+                            return true;
+                        }
+                        count++;
                     }
-                    count++;
+                    ftp.ChangeDir("/");
+                    if (m_keepAlive != "1")
+                    {
+                        ftp.Dispose();
+                    }
                 }
-                ftp.ChangeDir("/");
-                ftp.Dispose();
-                sr.Close();
+                finally
+                {
+                    sr.Close();
+                }
                 Output.Close();
                 if (m_keepAlive == "1")
                 {

@@ -82,6 +82,7 @@ namespace iDoctorFTPHelper.Tests
             File.WriteAllBytes(Local("up.bin"), RandomBytes(100000));
             m_server.Run($"1,{Local("up.bin")},up.bin,1");
             Assert.Equal(File.ReadAllBytes(Local("up.bin")), File.ReadAllBytes(Remote("up.bin")));
+            Assert.Contains("FileNotFoundException", m_server.Run($"1,{Local("no-up.bin")},no-up.bin,1"));
         }
 
         [Fact]
