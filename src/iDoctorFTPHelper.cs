@@ -366,7 +366,6 @@ namespace iDoctorFTPHelper
             if (ls != null) Output.AddListener(new System.Diagnostics.TextWriterTraceListener(ls));
             Output.WriteLine("iDoctorFTPHelper log file");
 
-            int count = 0;
             if (ftp.Connect())
             {
                 string line;
@@ -530,7 +529,6 @@ namespace iDoctorFTPHelper
                             }
                             return true;
                         }
-                        count++;
                     }
                     ftp.ChangeDir("/");
                     if (m_keepAlive != "1")
