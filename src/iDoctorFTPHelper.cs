@@ -399,8 +399,7 @@ namespace iDoctorFTPHelper
                         int pcount = 0;
                         foreach (Match match in r.Matches(line))
                         {
-                            string m = match.Value;
-                            string parm = m.TrimStart(new char[] { ',' });
+                            string parm = match.Value.TrimStart(new char[] { ',' });
                             parm = parm.Replace("\"", string.Empty).Trim();
                             // parm now cleaned up and ready to process
                             if (pcount == 0)
